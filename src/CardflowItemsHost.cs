@@ -1514,6 +1514,9 @@ namespace Xceed.Wpf.DataGrid.Views
       if( m_isFlipping )
         return;
 
+      if( m_firstVisibleIndex >= m_visual3DInfos.Count )
+        return;
+
       Visual3DInfo visual3DInfo = m_visual3DInfos[ m_firstVisibleIndex ];
       UIElement element = visual3DInfo.Container;
       if( element == null )
