@@ -287,7 +287,7 @@ namespace Xceed.Wpf.DataGrid.Views
     /// The interval between ticks once generation or cleanup has started, so that one container is
     /// handled about every 50 ms.
     /// </summary>
-    private static readonly TimeSpan GeneratorAndClenupInterval = TimeSpan.FromMilliseconds( 50 );
+    private static readonly TimeSpan GeneratorAndCleanupInterval = TimeSpan.FromMilliseconds( 50 );
 
     // IScrollInfo Interface
     private ScrollViewer m_scrollOwner;
@@ -370,7 +370,7 @@ namespace Xceed.Wpf.DataGrid.Views
     /// </summary>
     private void CardflowItemsHost_Loaded( object sender, RoutedEventArgs e )
     {
-      // Save the listened datagridcontrol, because the ParentDataGridContrps
+      // Save the listened datagridcontrol, because the ParentDataGridControl
       // may be null when the items host is unloaded.
       m_listenedDataGridControl = this.ParentDataGridControl;
       // Start listening the current item to ensure that we set the first visible index when
@@ -1031,7 +1031,7 @@ namespace Xceed.Wpf.DataGrid.Views
     /// </summary>
     private void GeneratorTimerTick( object sender, EventArgs e )
     {
-      m_generatorTimer.Interval = CardflowItemsHost.GeneratorAndClenupInterval;
+      m_generatorTimer.Interval = CardflowItemsHost.GeneratorAndCleanupInterval;
       if( !this.GenerateContainers() && !this.CleanupContainers() )
       {
         m_generatorTimer.Stop();
