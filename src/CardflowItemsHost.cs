@@ -870,16 +870,16 @@ namespace Xceed.Wpf.DataGrid.Views
       // Remove 3D visuals in reverse order.
       for( int i = itemCount - 1; i >= 0; i-- )
       {
-        int index2 = oldIndex + i;
+        int removedIndex = oldIndex + i;
 
-        Visual3DInfo info = m_visual3DInfos[ index2 ];
+        Visual3DInfo info = m_visual3DInfos[ removedIndex ];
         info.Container = null;
         info.ReflectionVisual3D.Content = this.GetEmptyReflectionModel();
 
         m_viewport3D.Children.Remove( info.Visual3D );
         m_viewport3D.Children.Remove( info.ReflectionVisual3D );
 
-        m_visual3DInfos.RemoveAt( index2 );
+        m_visual3DInfos.RemoveAt( removedIndex );
       }
 
       this.InvalidateMeasure();
@@ -1014,13 +1014,13 @@ namespace Xceed.Wpf.DataGrid.Views
 
       if( m_camera.LookDirection != cameraLookDirection )
       {
-        Vector3DAnimation anim2 = new Vector3DAnimation();
-        anim2.Duration = AnimationDuration;
-        anim2.AccelerationRatio = AnimationAccelerationRatio;
-        anim2.DecelerationRatio = AnimationDecelerationRatio;
-        anim2.To = cameraLookDirection;
+        Vector3DAnimation lookDirectionAnim = new Vector3DAnimation();
+        lookDirectionAnim.Duration = AnimationDuration;
+        lookDirectionAnim.AccelerationRatio = AnimationAccelerationRatio;
+        lookDirectionAnim.DecelerationRatio = AnimationDecelerationRatio;
+        lookDirectionAnim.To = cameraLookDirection;
 
-        m_camera.BeginAnimation( PerspectiveCamera.LookDirectionProperty, anim2 );
+        m_camera.BeginAnimation( PerspectiveCamera.LookDirectionProperty, lookDirectionAnim );
       }
     }
 
@@ -1524,35 +1524,35 @@ namespace Xceed.Wpf.DataGrid.Views
 
       AxisAngleRotation3D flipRotation3D = visual3DInfo.FlipRotation;
 
-      DoubleAnimation anim1 = new DoubleAnimation();
-      DoubleAnimation anim2 = new DoubleAnimation();
+      DoubleAnimation flipOutAnim = new DoubleAnimation();
+      DoubleAnimation flipBackAnim = new DoubleAnimation();
 
-      anim1.Duration = TimeSpan.FromMilliseconds( 500 );
-      anim1.To = m_isCenterCardFlipped ? -90 : 90;
-      anim1.AccelerationRatio = 1;
-      anim1.Completed += delegate( object _sender, EventArgs _e )
+      flipOutAnim.Duration = TimeSpan.FromMilliseconds( 500 );
+      flipOutAnim.To = m_isCenterCardFlipped ? -90 : 90;
+      flipOutAnim.AccelerationRatio = 1;
+      flipOutAnim.Completed += delegate( object _sender, EventArgs _e )
       {
         m_isCenterCardFlipped = !m_isCenterCardFlipped;
         this.SetSurfaceConfigurationAccordingToVisibleIndex( element, 0 );
 
-        flipRotation3D.BeginAnimation( AxisAngleRotation3D.AngleProperty, anim2 );
+        flipRotation3D.BeginAnimation( AxisAngleRotation3D.AngleProperty, flipBackAnim );
       };
 
-      anim2.Duration = TimeSpan.FromMilliseconds( 500 );
+      flipBackAnim.Duration = TimeSpan.FromMilliseconds( 500 );
       // This value is computed before the first animation toggles m_isCenterCardFlipped. The
       // return therefore starts from the same angle the first half ended on.
-      anim2.From = m_isCenterCardFlipped ? -90 : 90;
-      anim2.To = 0;
-      anim2.DecelerationRatio = 1;
-      anim2.FillBehavior = FillBehavior.Stop;
-      anim2.Completed += delegate( object _sender, EventArgs _e )
+      flipBackAnim.From = m_isCenterCardFlipped ? -90 : 90;
+      flipBackAnim.To = 0;
+      flipBackAnim.DecelerationRatio = 1;
+      flipBackAnim.FillBehavior = FillBehavior.Stop;
+      flipBackAnim.Completed += delegate( object _sender, EventArgs _e )
       {
         m_isFlipping = false;
       };
 
       m_isFlipping = true;
 
-      flipRotation3D.BeginAnimation( AxisAngleRotation3D.AngleProperty, anim1 );
+      flipRotation3D.BeginAnimation( AxisAngleRotation3D.AngleProperty, flipOutAnim );
     }
 
     /// <summary>
@@ -1685,9 +1685,9 @@ namespace Xceed.Wpf.DataGrid.Views
           if( theme != null )
           {
             surfaceConfiguration = theme.GetSurfaceConfiguration(
-              delegate( SurfaceConfiguration surfaceConfiguration2 )
+              delegate( SurfaceConfiguration candidate )
               {
-                return ( CardflowView3D.GetSurfaces( surfaceConfiguration2 ) & cardFlowView3DSurfaces )
+                return ( CardflowView3D.GetSurfaces( candidate ) & cardFlowView3DSurfaces )
                   == cardFlowView3DSurfaces;
               } );
           }
