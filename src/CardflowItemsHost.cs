@@ -435,10 +435,9 @@ namespace Xceed.Wpf.DataGrid.Views
     private void ShowOrHideReflections()
     {
       bool showReflections = this.ShowReflections;
-      Visual3D visual3D;
       foreach( Visual3DInfo visual3DInfo in m_visual3DInfos )
       {
-        visual3D = visual3DInfo.ReflectionVisual3D;
+        Visual3D visual3D = visual3DInfo.ReflectionVisual3D;
         if( visual3D != null )
         {
           if( showReflections )
@@ -945,10 +944,10 @@ namespace Xceed.Wpf.DataGrid.Views
     {
       double fieldOfView = this.FieldOfView;
 
-      double width = finalSize.Width / m_containerSize.Width / 2.0f;
-      double halfFieldOfView = fieldOfView / 2.0f;
+      double width = finalSize.Width / m_containerSize.Width / 2.0d;
+      double halfFieldOfView = fieldOfView / 2.0d;
 
-      double valueInRadians = halfFieldOfView * Math.PI / 180.0f;
+      double valueInRadians = halfFieldOfView * Math.PI / 180.0d;
       double z = width / Math.Tan( valueInRadians );
 
       m_camera.FieldOfView = fieldOfView;
@@ -1364,9 +1363,7 @@ namespace Xceed.Wpf.DataGrid.Views
 
       brush = GetOptimizedVisualBrush( template );
       brush.Transform = new ScaleTransform( 1, -1, 0.5, 0.5 );
-      GeometryModel3D reflectionModel = new GeometryModel3D( Geometries.Plane, new DiffuseMaterial( brush ) );
-
-      return reflectionModel;
+      return new GeometryModel3D( Geometries.Plane, new DiffuseMaterial( brush ) );
     }
 
     /// <summary>
@@ -1395,8 +1392,7 @@ namespace Xceed.Wpf.DataGrid.Views
     {
       // Using a timer-based approach often leads to frames being skipped so we'll update our
       // cards based on how long it's been since we looked.
-      TimeSpan timeSpan = ( DateTime.Now - m_animationStartTime );
-      double elapsedTime = timeSpan.TotalMilliseconds;
+      double elapsedTime = ( DateTime.Now - m_animationStartTime ).TotalMilliseconds;
       double totalTime = CardflowItemsHost.AnimationDuration.TimeSpan.TotalMilliseconds;
 
       bool isAnimating = false;
@@ -1836,7 +1832,7 @@ namespace Xceed.Wpf.DataGrid.Views
       {
         ICustomItemContainerGenerator generator = this.CustomItemContainerGenerator;
         return ( generator != null )
-          ? this.CustomItemContainerGenerator.ItemCount
+          ? generator.ItemCount
           : 0;
       }
     }
@@ -2079,7 +2075,7 @@ namespace Xceed.Wpf.DataGrid.Views
         m_reflectionVisual3D = reflectionVisual3D;
       }
 
-      public System.Windows.Media.Media3D.Visual3D Visual3D
+      public Visual3D Visual3D
       {
         get
         {
