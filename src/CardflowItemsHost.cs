@@ -782,7 +782,7 @@ namespace Xceed.Wpf.DataGrid.Views
     private void PerformLayout()
     {
       // Resize all the containers, since the width and the height set on each
-      // container in the PrepareCardRowViewItem() method is no more valid.
+      // container when it was generated are no longer valid.
       IList<UIElement> children = this.Children;
       for( int i = 0, count = children.Count; i < count; i++ )
       {
