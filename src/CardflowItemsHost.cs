@@ -1652,7 +1652,7 @@ namespace Xceed.Wpf.DataGrid.Views
     }
 
     /// <summary>
-    /// Returns null when the element has no parent grid or the view is not a MultiSurfaceViewBase.
+    /// Returns null when the element has no parent grid or the grid has no view.
     /// The theme is asked for a configuration whose Surfaces flags contain every bit of the
     /// requested surface.
     /// </summary>
@@ -1663,11 +1663,11 @@ namespace Xceed.Wpf.DataGrid.Views
       DataGridControl dataGridControl = DataGridControl.GetParentDataGridControl( element );
       if( dataGridControl != null )
       {
-        MultiSurfaceViewBase view = dataGridControl.View as MultiSurfaceViewBase;
+        MultiSurfaceViewBase view = dataGridControl.View;
 
         if( view != null )
         {
-          MultiSurfaceTheme theme = view.Theme as MultiSurfaceTheme;
+          MultiSurfaceTheme theme = view.Theme;
           if( theme == null )
           {
             if( DefaultTheme == null )
